@@ -149,7 +149,7 @@ namespace RewardTrack
                         // The week's XP is spread over seven days from its target. Days past the
                         // season end are cut off, so a week opening in the last days is only
                         // partly credited.
-                        for (int d = target; d < Math.Min(days, target + 7); d++) dailyXp[d] += weekAmount / 7f;
+                        for (int d = target; d < Math.Min(days, target + 7); d++) dailyXp[d] += weekAmount / 7.0;
                     }
                 }
             }
