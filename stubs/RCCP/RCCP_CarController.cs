@@ -172,7 +172,8 @@ public class RCCP_CarController : MonoBehaviour
         {
             nos.timer -= dt;
         }
-        var push = road < e.maxEngineRPM ? Push * gas * (1f - clutchInput_V) * ratio / ratios[0] * (boost ? 1.5f : 1f) : 0f;
+        // The handbrake holds the driven wheels, so its share of the drive does not reach the road.
+        var push = road < e.maxEngineRPM ? Push * gas * (1f - clutchInput_V) * (1f - handbrakeInput_V) * ratio / ratios[0] * (boost ? 1.5f : 1f) : 0f;
         body.AddForce(forward * (back ? -push : push), ForceMode.Acceleration);
         var stop = (Brake * brakeInput_V * brakes + Handbrake * handbrakeInput_V) * dt;
         body.AddForce(-forward * Mathf.Clamp(along, -stop, stop), ForceMode.VelocityChange);
