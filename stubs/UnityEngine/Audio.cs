@@ -23,13 +23,6 @@ namespace UnityEngine
             Array.Copy(values, 0, data, at, Math.Min(values.Length, data.Length - at));
             return true;
         }
-
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            var at = offsetSamples * channels;
-            Array.Copy(data, at, values, 0, Math.Min(values.Length, data.Length - at));
-            return true;
-        }
     }
 
     /// <summary>A source's settings and play state; its position runs on with the frames, by its pitch.</summary>

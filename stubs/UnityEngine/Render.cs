@@ -114,7 +114,6 @@ namespace UnityEngine
         public float GetFloat(int id) => Get<float>(id);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         internal override Object Duplicate() => new Material(this);
     }
@@ -140,7 +139,6 @@ namespace UnityEngine
             pixels = new Color[width * height];
         }
 
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, pixels.Length);
 
         /// <summary>Hands the pixels to the graphics card: nothing to do without one.</summary>
