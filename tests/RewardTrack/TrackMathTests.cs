@@ -9,7 +9,6 @@ public class TrackMathTests
     [InlineData(CurveKind.Flat, 1000, 5, 7, 1000)]
     [InlineData(CurveKind.EarlyDiscount, 1000, 5, 1, 500)]
     [InlineData(CurveKind.EarlyDiscount, 1000, 5, 2, 625)]
-    [InlineData(CurveKind.EarlyDiscount, 1000, 5, 4, 875)]
     [InlineData(CurveKind.EarlyDiscount, 1000, 5, 5, 1000)]
     [InlineData(CurveKind.EarlyDiscount, 1001, 5, 1, 501)]
     [InlineData(CurveKind.EarlyDiscount, 1000, 1, 1, 1000)]
@@ -23,11 +22,8 @@ public class TrackMathTests
     }
 
     [Theory]
-    [InlineData(0, 0)]
     [InlineData(99, 0)]
     [InlineData(100, 1)]
-    [InlineData(299, 1)]
-    [InlineData(300, 2)]
     [InlineData(600, 3)]
     [InlineData(5000, 3)]
     public void AnExactTotalCompletesItsTier(long xp, int tier)

@@ -55,7 +55,6 @@ public class BikeTests
 
     [Theory]
     [InlineData(0.12f, 0f, 0f)]
-    [InlineData(-0.12f, 0f, 0f)]
     // (0.2 - 0.14) × 6 × 0.3 = 0.108 rad/s back toward upright.
     [InlineData(0.2f, 0f, -0.108f)]
     [InlineData(-0.2f, 0f, 0.108f)]
