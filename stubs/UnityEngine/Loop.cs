@@ -225,7 +225,7 @@ namespace UnityEngine
         /// A copy of an asset, or of a GameObject (or a component's object) with its components and children: the
         /// fields the editor would keep are copied, references into the copied hierarchy pointing at the copies.
         /// </summary>
-        internal static Object Copy(Object original, Transform parent, bool worldPositionStays, bool quiet = false)
+        internal static Object Copy(Object original, Transform parent, bool worldPositionStays)
         {
             if (original is not GameObject && original is not Component)
             {
@@ -246,7 +246,7 @@ namespace UnityEngine
                 root.transform.localScale = from.transform.lossyScale;
             }
             root.transform.Reparent(parent, worldPositionStays);
-            if (!quiet) Refresh(root);
+            Refresh(root);
             return map[original];
         }
 
