@@ -140,10 +140,11 @@ public sealed class CyviroRccpLamps : MonoBehaviour
         foreach (KeyValuePair<Lens, List<int>> kv in groups)
             if (kv.Value.Count > 0) used.Add(kv.Key);
 
-        // Submesh 0 keeps the first material, and each non-empty lens gets one submesh after it,
-        // in enum order.
-        split.subMeshCount = 1 + used.Count;
-        var built = new Material[1 + used.Count];
+        // Submesh 0 keeps the first material, each non-empty lens gets one submesh after it,
+        // in enum order, and the submeshes after the atlas follow with their own materials.
+        int rest = System.Math.Min(mesh.subMeshCount, materials.Length) - 2;
+        split.subMeshCount = 1 + used.Count + rest;
+        var built = new Material[1 + used.Count + rest];
         built[0] = materials[0];
         for (int i = 0; i < used.Count; i++)
         {
@@ -151,6 +152,11 @@ public sealed class CyviroRccpLamps : MonoBehaviour
             split.SetTriangles(groups[lens], 1 + i);
             built[1 + i] = lenses[lens] = Lamp(materials[1], lens);
             sides[lens] = Sides(root, body.transform, vertices, groups[lens], lens == Lens.Head);
+        }
+        for (int i = 0; i < rest; i++)
+        {
+            split.SetTriangles(mesh.GetTriangles(2 + i), 1 + used.Count + i);
+            built[1 + used.Count + i] = materials[2 + i];
         }
 
         body.sharedMesh = split;

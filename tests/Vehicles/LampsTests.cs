@@ -84,6 +84,23 @@ public class LampsTests
     }
 
     [Fact]
+    public void SubmeshesAfterTheAtlasKeepTheirTrianglesAndMaterials()
+    {
+        var car = ArenaScene.Build().Car;
+        var filter = car.transform.Find("Drawn/Body").GetComponent<MeshFilter>();
+        filter.sharedMesh.subMeshCount = 3;
+        filter.sharedMesh.SetTriangles(new[] { 0, 1, 2 }, 2);
+        var glass = new Material(Shader.Find("Standard")) { name = "Glass" };
+        Body(car).sharedMaterials = new[] { Body(car).sharedMaterials[0], Body(car).sharedMaterials[1], glass };
+        Host.Step(2);
+        var built = Body(car).sharedMaterials;
+
+        Assert.Same(glass, built[^1]);
+        Assert.Equal(new[] { 0, 1, 2 }, filter.sharedMesh.GetTriangles(built.Length - 1));
+        Assert.Equal(built.Length, filter.sharedMesh.subMeshCount);
+    }
+
+    [Fact]
     public void BrakeTailAndReverseLevelsAreSharedByTheRearLamps()
     {
         var scene = Rig.Playing();
