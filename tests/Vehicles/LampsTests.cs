@@ -91,7 +91,7 @@ public class LampsTests
         filter.sharedMesh.subMeshCount = 3;
         filter.sharedMesh.SetTriangles(new[] { 0, 1, 2 }, 2);
         var glass = new Material(Shader.Find("Standard")) { name = "Glass" };
-        Body(car).sharedMaterials = new[] { Body(car).sharedMaterials[0], Body(car).sharedMaterials[1], glass };
+        Body(car).sharedMaterials = [.. Body(car).sharedMaterials, glass];
         Host.Step(2);
         var built = Body(car).sharedMaterials;
 

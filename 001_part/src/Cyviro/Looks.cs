@@ -203,18 +203,13 @@ namespace Cyviro
         private MeshRenderer streaks;
         private Mesh mesh;
         private float height, fallen;
-        private bool shining = true;
 
         public static bool For(WorldLook look) => look != null && look.Raining;
 
         public bool Shining
         {
-            get => shining;
-            set
-            {
-                shining = value;
-                if (streaks != null) streaks.enabled = value;
-            }
+            get => streaks.enabled;
+            set => streaks.enabled = value;
         }
 
         /// <summary>Rain ahead of the lamps at left and right (the car's space), from the ground up.</summary>
