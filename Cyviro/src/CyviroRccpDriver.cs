@@ -241,7 +241,7 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
 
         // The wheels are freed only at under 1 m/s, and only when the car is sliding or another
         // car closes in.
-        if (pace > ComingAt || motor.Slide <= 0f && !CarComing(body))
+        if (pace > HeldBelow || motor.Slide <= 0f && !CarComing(body))
         {
             return;
         }
@@ -311,7 +311,7 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
     {
         var was = charging;
         // The charge fills over 1.2 s. For example, 0.6 s of holding gives 0.5.
-        charging = Burning && pace < BurnFrom || line >= 0.5f;
+        charging = Burning && pace < BurnFrom || line >= Pressed;
         if (charging)
         {
             charge = Mathf.Min(1f, charge + Time.deltaTime / ChargeFor);
@@ -319,7 +319,7 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
         }
         // The charge is released into a launch only when holding stops with at least half gas, no
         // brake and a charge above 0.1.
-        if (was && !held && !braking && gas >= 0.5f && charge > ClutchIn)
+        if (was && !held && !braking && gas >= Pressed && charge > ClutchIn)
         {
             launchShare = charge;
             launching = LaunchFor;
@@ -505,7 +505,7 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
     /// The throttle fades from full at 3.5 m/s under the limit to zero at 1 m/s over it. With a
     /// limit of 30: 26.5 m/s gives 1, 28.75 gives 0.5, 31 gives 0.
     /// </summary>
-    float TopTaper(float pace) => limit > 0f ? Mathf.Clamp01((limit + 1f - pace) / 4.5f) : 1f;
+    float TopTaper(float pace) => limit > 0f ? Mathf.Clamp01((limit + TopPast - pace) / (TopEase + TopPast)) : 1f;
 
     void FixedUpdate()
     {
@@ -607,11 +607,11 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
         }
         // Reverse is engaged only within 3 of standstill on car.speed, and forward likewise. This
         // prevents a gear flip at speed.
-        if (asked <= -0.5f && car.speed <= 3f && !car.reversingNow)
+        if (asked <= -Pressed && car.speed <= TurnAroundBelow && !car.reversingNow)
         {
             box.ShiftReverse();
         }
-        else if (asked >= 0.5f && car.speed >= -3f && car.reversingNow)
+        else if (asked >= Pressed && car.speed >= -TurnAroundBelow && car.reversingNow)
         {
             box.ShiftToGear(0);
         }
@@ -699,12 +699,12 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
         var gas = commands.BothPedals ? 1f : Mathf.Clamp01(commands.Throttle);
         var brake = commands.Handbrake || commands.BothPedals;
         Burn(controller != null && !frozen && !motor.SpinOut && !motor.PowerCut && controller.IsGrounded && !controller.reversingNow
-            && brake && gas >= 0.5f && kmh < (Burning ? BurnTo : BurnFrom));
+            && brake && gas >= Pressed && kmh < (Burning ? BurnTo : BurnFrom));
 
         // throttle held during the countdown builds a launch charge.
         var holdingLine = frozen && phase == MatchPhase.Countdown && actor != null && actor.Arena != null && actor.Arena.Session != null && actor.Arena.Session.Rules.Mode != GameMode.Training ? motor.HeldThrottle : 0f;
         Charge(frozen, holdingLine, brake, gas, kmh);
-        if (launching > 0f && (brake || gas < 0.5f))
+        if (launching > 0f && (brake || gas < Pressed))
         {
             launching = 0f;
         }
