@@ -108,12 +108,12 @@ public sealed class CyviroRccpBike : MonoBehaviour
             float travel = Vector3.Dot(body.linearVelocity, transform.forward);
             // The angular velocity about the body's up axis is the yaw rate that sets the balance
             // lean.
-            float pitch = Vector3.Dot(body.angularVelocity, transform.up);
+            float yaw = Vector3.Dot(body.angularVelocity, transform.up);
             bool onGround = (Front != null && Front.isGrounded) || (Rear != null && Rear.isGrounded);
             float gravity = Physics.gravity.magnitude;
             // The balance angle is atan(v·ω / g): at 15 m/s and 0.5 rad/s, atan(7.5 / 9.81) ≈ 37°,
             // inside the 40° clamp.
-            float inclination = onGround ? Mathf.Clamp(Mathf.Atan2(travel * pitch, gravity) * Mathf.Rad2Deg,
+            float inclination = onGround ? Mathf.Clamp(Mathf.Atan2(travel * yaw, gravity) * Mathf.Rad2Deg,
                 -MostLean, MostLean) : 0f;
             // Frame-rate independent easing: at 60 fps each frame closes about 11% of the gap, and
             // a second closes all but e⁻⁷ of it.

@@ -94,7 +94,7 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
         // Revs(g) is 1 in top gear at top speed. For example, at 100 km/h with a top speed of 200
         // and a last ratio of 1, a gear with ratio 2 gives 0.5 × 2 = 1.
         var road = Vector3.ProjectOnPlane(motor.Body.linearVelocity, Vector3.up).magnitude * 3.6f / (topKmh * ratios[ratios.Length - 1]);
-        float Revs(int section) => road * ratios[section];
+        float Revs(int gear) => road * ratios[gear];
 
         var target = current;
         // Shift up only near the redline, with the clutch mostly engaged, and only if the next
@@ -495,8 +495,8 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
         // The target yaw rate at full steering is 120°/s, about 2.09 rad/s. The error is
         // multiplied by 6 and by the inertia taken about the front axle, then divided by the
         // wheelbase, which turns it into a sideways force at the rear axle.
-        var then = (asked * DonutRate * Mathf.Deg2Rad - spin) * DonutEase;
-        body.AddForceAtPosition(-transform.right * (turning * then / wheelbase), rear, ForceMode.Force);
+        var correction = (asked * DonutRate * Mathf.Deg2Rad - spin) * DonutEase;
+        body.AddForceAtPosition(-transform.right * (turning * correction / wheelbase), rear, ForceMode.Force);
     }
 
     float limit;
@@ -550,8 +550,8 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
         }
 
         // The line hold fades in between 19.4 and 30.6 m/s, roughly 70 to 110 km/h.
-        var off = Mathf.InverseLerp(HoldFrom, HoldBy, pace);
-        if (off <= 0f || frontAxle == null || rearAxle == null || frontAxle.leftWheelCollider == null || rearAxle.leftWheelCollider == null)
+        var fadeIn = Mathf.InverseLerp(HoldFrom, HoldBy, pace);
+        if (fadeIn <= 0f || frontAxle == null || rearAxle == null || frontAxle.leftWheelCollider == null || rearAxle.leftWheelCollider == null)
         {
             return;
         }
@@ -587,7 +587,7 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
         {
             return;
         }
-        body.AddTorque(up * (-outside * HoldGain * off), ForceMode.Acceleration);
+        body.AddTorque(up * (-outside * HoldGain * fadeIn), ForceMode.Acceleration);
     }
 
     float MostSpeed(VehicleTuning tuning, bool boosting) =>
@@ -684,14 +684,14 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
         }
 
         var inputSet = input.inputs ?? inputs;
-        // This value is in m/s, the same as pace in FixedUpdate.
-        var kmh = Vector3.ProjectOnPlane(motor.Body.linearVelocity, Vector3.up).magnitude;
-        var eased = motor.PowerCut && kmh > motor.Tuning.TopSpeed * motor.PowerShare;
-        inputSet.throttleInput = (motor.SpinOut || eased ? 0f : Mathf.Clamp01(commands.Throttle) * (motor.PowerCut ? motor.PowerShare : 1f)) * TopTaper(kmh);
+        // Ground speed in m/s, the same as pace in FixedUpdate.
+        var pace = Vector3.ProjectOnPlane(motor.Body.linearVelocity, Vector3.up).magnitude;
+        var eased = motor.PowerCut && pace > motor.Tuning.TopSpeed * motor.PowerShare;
+        inputSet.throttleInput = (motor.SpinOut || eased ? 0f : Mathf.Clamp01(commands.Throttle) * (motor.PowerCut ? motor.PowerShare : 1f)) * TopTaper(pace);
         inputSet.brakeInput = Mathf.Clamp01(-commands.Throttle);
         var sliding = commands.Handbrake || Time.time - handbrakeAt < HoldAfter;
         SteerFor(sliding);
-        inputSet.steerInput = Hands(motor.SpinOut ? 0f : Mathf.Clamp(commands.Steering, -1f, 1f), kmh, sliding);
+        inputSet.steerInput = Hands(motor.SpinOut ? 0f : Mathf.Clamp(commands.Steering, -1f, 1f), pace, sliding);
         // The handbrake stays on through the lobby and countdown.
         inputSet.handbrakeInput = commands.Handbrake || frozen ? 1 : 0;
         inputSet.nosInput = motor.Boosting || launching > 0f ? 1 : 0;
@@ -699,11 +699,11 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
         var gas = commands.BothPedals ? 1f : Mathf.Clamp01(commands.Throttle);
         var brake = commands.Handbrake || commands.BothPedals;
         Burn(controller != null && !frozen && !motor.SpinOut && !motor.PowerCut && controller.IsGrounded && !controller.reversingNow
-            && brake && gas >= Pressed && kmh < (Burning ? BurnTo : BurnFrom));
+            && brake && gas >= Pressed && pace < (Burning ? BurnTo : BurnFrom));
 
         // throttle held during the countdown builds a launch charge.
         var holdingLine = frozen && phase == MatchPhase.Countdown && actor != null && actor.Arena != null && actor.Arena.Session != null && actor.Arena.Session.Rules.Mode != GameMode.Training ? motor.HeldThrottle : 0f;
-        Charge(frozen, holdingLine, brake, gas, kmh);
+        Charge(frozen, holdingLine, brake, gas, pace);
         if (launching > 0f && (brake || gas < Pressed))
         {
             launching = 0f;

@@ -127,7 +127,7 @@ public sealed class CyviroRccpEngineSound : MonoBehaviour
         }
     }
 
-    /// <summary>The database entry of a spawned RCCP vehicle: matched by the clones's name, the player's otherwise.</summary>
+    /// <summary>The database entry of a spawned RCCP vehicle: matched by the clone's name, the player's otherwise.</summary>
     private static VehicleEntry EntryOf(RCCP_CarController car)
     {
         var database = VehicleDatabase.Load();

@@ -330,7 +330,7 @@ public sealed class CyviroRccpLamps : MonoBehaviour
 
         if (LightTrails.For(look))
         {
-            var lenses = new List<Renderer>();
+            var tailLenses = new List<Renderer>();
             foreach (Bounds lamp in tails)
             {
                 GameObject disc = GameObject.CreatePrimitive(PrimitiveType.Quad);
@@ -344,9 +344,9 @@ public sealed class CyviroRccpLamps : MonoBehaviour
                 // The quads are never drawn. They only give the trails a shape to follow.
                 screen.forceRenderingOff = true;
                 screen.shadowCastingMode = ShadowCastingMode.Off;
-                lenses.Add(screen);
+                tailLenses.Add(screen);
             }
-            trails = LightTrails.Attach(transform, lenses, look.LightTrail);
+            trails = LightTrails.Attach(transform, tailLenses, look.LightTrail);
         }
 
         Apply(true);
@@ -479,8 +479,8 @@ public sealed class CyviroRccpLamps : MonoBehaviour
         glow = Mathf.Lerp(glow, braking ? BrakeGlow : !dark && night ? TailGlow : 0f, dt);
         back = Mathf.Lerp(back, reversing ? ReverseGlow : 0f, dt);
 
-        if (lenses.TryGetValue(Lens.Head, out Material head_)) head_.SetColor(EmissionColor, Color.white * head);
-        if (lenses.TryGetValue(Lens.Tail, out Material tail_)) tail_.SetColor(EmissionColor, Color.white * tail);
+        if (lenses.TryGetValue(Lens.Head, out Material headLens)) headLens.SetColor(EmissionColor, Color.white * head);
+        if (lenses.TryGetValue(Lens.Tail, out Material tailLens)) tailLens.SetColor(EmissionColor, Color.white * tail);
 
         // Lights, glints, beam and rain are switched only when darkness changes, not every frame.
         // this.dark starts false, so nothing is switched until the first dark frame.
