@@ -179,7 +179,7 @@ public sealed class WeeklyBonus
     public int Xp;
 
     /// <summary>The experience a week gives: <see cref="PerWeek"/> times <see cref="Xp"/>, never below 0.</summary>
-    public int PerWeekXp => System.Math.Max(0, PerWeek) * System.Math.Max(0, Xp);
+    public int PerWeekXp => Math.Max(0, PerWeek) * Math.Max(0, Xp);
 
     /// <summary>Monday of the first week it is on, yyyy-MM-dd.</summary>
     public string FirstWeek = "";
