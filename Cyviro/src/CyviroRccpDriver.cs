@@ -319,7 +319,7 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
         }
         // The charge is released into a launch only when holding stops with at least half gas, no
         // brake and a charge above 0.1.
-        if (was && !held && !braking && gas >= Pressed && charge > ClutchIn)
+        if (was && !held && !braking && gas >= Pressed && charge > 0.1f)
         {
             launchShare = charge;
             launching = LaunchFor;
@@ -474,7 +474,7 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
         var spin = Vector3.Dot(body.angularVelocity, Vector3.up);
         // From a near standstill in yaw, the car gets a 0.35 rad/s kick in the steered direction
         // so the donut can start.
-        if (Mathf.Abs(asked) > ClutchIn && Mathf.Abs(spin) < DonutKick)
+        if (Mathf.Abs(asked) > 0.1f && Mathf.Abs(spin) < DonutKick)
         {
             var kick = body.angularVelocity;
             kick.y = Mathf.Sign(asked) * DonutKick;
@@ -528,7 +528,7 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
         TakeUp(pace);
         limit = VehicleMotor.Eased(limit, MostSpeed(motor.Tuning, motor.Boosting) * motor.SpeedMultiplier, pace, Time.fixedDeltaTime);
         // Above the limit the car brakes at twice the excess, so 2 m/s over gives 4 m/s².
-        var over = pace > limit && pace > ClutchIn ? (pace - limit) * 2f : 0f;
+        var over = pace > limit && pace > 0.1f ? (pace - limit) * 2f : 0f;
         if (over > 0f)
         {
             body.AddForce(-ground / pace * over, ForceMode.Acceleration);
@@ -557,7 +557,7 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
         }
         // The hold is skipped for 0.8 s after the handbrake, so a deliberate slide is not
         // straightened.
-        if (Burning || motor.SpinOut || motor.Slide > ShiftTime || controller.reversingNow || Time.time - handbrakeAt < HoldAfter)
+        if (Burning || motor.SpinOut || motor.Slide > 0.05f || controller.reversingNow || Time.time - handbrakeAt < HoldAfter)
         {
             return;
         }
@@ -592,7 +592,7 @@ public sealed class CyviroRccpDriver : MonoBehaviour, IManualGears
 
     float MostSpeed(VehicleTuning tuning, bool boosting) =>
         TopSpeed <= 0f ? (boosting ? tuning.BoostTopSpeed : tuning.TopSpeed)
-            : !boosting ? TopSpeed : TopSpeed * tuning.BoostTopSpeed / Mathf.Max(ClutchIn, tuning.TopSpeed);
+            : !boosting ? TopSpeed : TopSpeed * tuning.BoostTopSpeed / Mathf.Max(0.1f, tuning.TopSpeed);
 
     public static void ChooseDirection(RCCP_CarController car, float asked)
     {

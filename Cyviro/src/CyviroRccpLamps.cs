@@ -308,7 +308,7 @@ public sealed class CyviroRccpLamps : MonoBehaviour
 
         if (Glints.For(look))
         {
-            Material point = arena.GlintMaterial(new Color(1f, 0.93f, AirHeadroom), 0f, 0.5f);
+            Material point = arena.GlintMaterial(new Color(1f, 0.93f, 0.8f), 0f, 0.5f);
             foreach (Bounds lamp in heads)
                 glints.Add(Glints.Attach(transform, transform.TransformPoint(new Vector3(lamp.center.x, lamp.center.y, lamp.max.z + 0.1f)), transform.forward, point));
         }
@@ -382,7 +382,7 @@ public sealed class CyviroRccpLamps : MonoBehaviour
         // Beam strength is the headlight intensity scaled down by 70.
         air.SetFloat("_Strength", look.HeadlightIntensity / 70f);
         air.SetFloat("_Air", DryAir);
-        Color tinted = new Color(1f, 0.93f, AirHeadroom).linear;
+        Color tinted = new Color(1f, 0.93f, 0.8f).linear;
         air.SetVector("_Color", new Vector4(tinted.r, tinted.g, tinted.b, 1f));
 
         MeshRenderer target = holder.GetComponent<MeshRenderer>();
