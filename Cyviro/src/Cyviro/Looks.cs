@@ -25,8 +25,7 @@ namespace Cyviro
             var low = 0f;
             for (var i = 0; i < samples.Length; i++)
             {
-                seed = seed * 1664525u + 1013904223u;
-                low += ((seed >> 8) / 8388608f - 1f - low) * 0.08f;
+                low += (2f * Next(ref seed) - 1f - low) * 0.08f;
                 // A whole number of knocks a second, so the loop's end meets its start.
                 var since = i * knocks % Rate / (float)(Rate * knocks);
                 var thud = Mathf.Sin(2f * Mathf.PI * 70f * since) * Mathf.Exp(-40f * since);
@@ -35,6 +34,13 @@ namespace Cyviro
             var clip = AudioClip.Create(name, Rate, 1, Rate, false);
             clip.SetData(samples, 0);
             return clip;
+        }
+
+        /// <summary>The next of a fixed series of numbers from 0 to 1, so the same seed makes the same sound or rain.</summary>
+        internal static float Next(ref uint seed)
+        {
+            seed = seed * 1664525u + 1013904223u;
+            return (seed >> 8) / 16777216f;
         }
     }
 
@@ -222,11 +228,7 @@ namespace Cyviro
             float side = Mathf.Min(left.x, right.x) - Spread, across = Mathf.Abs(right.x - left.x) + 2f * Spread, front = Mathf.Max(left.z, right.z);
 
             var seed = 7u;
-            float Next()
-            {
-                seed = seed * 1664525u + 1013904223u;
-                return (seed >> 8) / 16777216f;
-            }
+            float Next() => ProceduralSounds.Next(ref seed);
             // Each drop is drawn twice, one height apart, so the box stays full as the streaks fall.
             var vertices = new Vector3[Drops * 8];
             var triangles = new int[Drops * 12];
